@@ -8,7 +8,7 @@ namespace Configure
 {
     internal class Config
     {
-        public static string currentWeb = "http://game-server.example/";
+        public static string currentWeb = "https://game-server.example/";
         public static readonly HttpClient Client;
         public static string AppTitle = "LorleTec";
         public static string ServerName = "LorleTec";
@@ -42,13 +42,13 @@ namespace Configure
         {
             List<string> mainWS = new List<string>
     {
-        "http://game-server.example/",
+        "https://game-server.example/",
         "https://mirror-one.example/",
         "https://mirror-two.example/",
         "https://mirror-three.example/",
-        "http://mirror-one.example/",
-        "http://mirror-two.example/",
-        "http://mirror-three.example/"
+        "https://mirror-one.example/",
+        "https://mirror-two.example/",
+        "https://mirror-three.example/"
     };
 
             int index = 1; // Pornim numerotarea de la Patch Server #1

@@ -558,7 +558,7 @@ namespace GarsaVo
             }
 
             btnOptions.IsEnabled = true;
-            btnStart.IsEnabled = true;
+            btnStart.IsEnabled = isPatchingFinished;
         }
 
         private async Task DeleteOldFilesAsync()
@@ -586,10 +586,12 @@ namespace GarsaVo
                     string fallbackUrl = Config.currentWeb + "patch_lorletec/del_list.txt";
                     try
                     {
-                        var response = await Config.Client.GetAsync(fallbackUrl);
-                        if (response.IsSuccessStatusCode)
+                        using (var response = await Config.Client.GetAsync(fallbackUrl))
                         {
-                            content = await response.Content.ReadAsStringAsync();
+                            if (response.IsSuccessStatusCode)
+                            {
+                                content = await response.Content.ReadAsStringAsync();
+                            }
                         }
                     }
                     catch { }
@@ -715,12 +717,8 @@ namespace GarsaVo
                 catch { }
             }
 
-            try
-            {
-                dirInfo.Attributes = FileAttributes.Normal;
-                dirInfo.Delete(true);
-            }
-            catch { }
+            dirInfo.Attributes = FileAttributes.Normal;
+            dirInfo.Delete(true);
         }
 
         private void btnRegister_Click(object sender, RoutedEventArgs e)

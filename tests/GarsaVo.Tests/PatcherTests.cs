@@ -1,4 +1,8 @@
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Configure;
 using Functions;
@@ -27,8 +31,23 @@ namespace GarsaVo.Tests
         public async Task NoAnsweringMirrorLeavesServerOffline()
         {
             string before = Config.currentWeb;
+            // An interceptor on the way answers every plain request; only an encrypted mirror may be taken.
+            var interceptor = new TcpListener(IPAddress.Loopback, 0);
+            interceptor.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using var client = await interceptor.AcceptTcpClientAsync();
+                    var stream = client.GetStream();
+                    await stream.ReadAsync(new byte[4096]);
+                    await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                }
+            });
+            HttpClient.DefaultProxy = new WebProxy("http://localhost:" + ((IPEndPoint)interceptor.LocalEndpoint).Port);
 
             await Config.StartGenWebSiteAsync();
+            interceptor.Stop();
 
             Assert.Equal("Patch Server: Offline", Config.ActiveServerName);
             Assert.Equal("#e03131", Config.ActiveServerColor);
