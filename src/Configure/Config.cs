@@ -57,8 +57,7 @@ namespace Configure
             {
                 try
                 {
-                    string studentWeb = webCurrent + "patch_lorletec/md5_lista.txt";
-                    var webTest = await Client.GetAsync(studentWeb);
+                    var webTest = await Client.GetAsync(webCurrent + "patch_lorletec/md5_lista.txt");
 
                     if (webTest.IsSuccessStatusCode)
                     {

@@ -88,10 +88,10 @@ namespace GarsaVo
         {
             label3.Content = "Checking local files...";
 
-            Functions.Funct gh = new Functions.Funct();
-            string crchtml = await gh.UrlGetContentsAsync(Config.ListWebSite);
+            Functions.Funct funct = new Functions.Funct();
+            string md5List = await funct.UrlGetContentsAsync(Config.ListWebSite);
 
-            if (string.IsNullOrWhiteSpace(crchtml))
+            if (string.IsNullOrWhiteSpace(md5List))
             {
                 File.AppendAllText("patch_error.txt", $"[Error: {DateTime.Now}] The patch list cannot be downloaded or is empty from the server.\n");
                 MessageBox.Show("The patch list cannot be downloaded from the server!", "Patcher Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -99,7 +99,7 @@ namespace GarsaVo
                 return false;
             }
 
-            string[] lines = crchtml.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = md5List.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
             List<string[]> filesToCheck = new List<string[]>();
 
             foreach (string line in lines)
@@ -138,17 +138,17 @@ namespace GarsaVo
             await Task.Run(() =>
             {
                 var options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
-                Parallel.ForEach(filesToCheck, options, (l2) =>
+                Parallel.ForEach(filesToCheck, options, (file) =>
                 {
                     try
                     {
-                        string rf = l2[0];
-                        string dh = l2[1];
-                        Functions.Funct localGh = new Functions.Funct();
+                        string fileName = file[0];
+                        string expectedMd5 = file[1];
+                        Functions.Funct localFunct = new Functions.Funct();
                         
-                        if (!localGh.Md5FileCompare(rf, dh))
+                        if (!localFunct.Md5FileCompare(fileName, expectedMd5))
                         {
-                            concurrentDownloadList.Add(rf);
+                            concurrentDownloadList.Add(fileName);
                         }
                     }
                     catch { }
@@ -385,8 +385,8 @@ namespace GarsaVo
             try
             {
                 Functions.Funct mainFunct = new Functions.Funct();
-                string crchtml = await mainFunct.UrlGetContentsAsync(Config.ListWebSite);
-                string[] lines = crchtml.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                string md5List = await mainFunct.UrlGetContentsAsync(Config.ListWebSite);
+                string[] lines = md5List.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string line in lines)
                 {
