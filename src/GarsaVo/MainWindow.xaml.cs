@@ -38,7 +38,7 @@ namespace GarsaVo
             progressBar2.Value = 0;
             percText2.Text = "0/0";
             
-            this.MouseDown += new MouseButtonEventHandler(Window_MouseDown);
+            this.MouseDown += Window_MouseDown;
         }
 
         private HashSet<string> download_list = new HashSet<string>();
@@ -84,11 +84,11 @@ namespace GarsaVo
             if (!Directory.Exists("lib/xml/parsers")) Directory.CreateDirectory("lib/xml/parsers");
         }
 
-        public async Task<Boolean> CrcAsync()
+        public async Task<bool> CrcAsync()
         {
             label3.Content = "Checking local files...";
 
-            Functions.Funct funct = new Functions.Funct();
+            Funct funct = new Funct();
             string md5List = await funct.UrlGetContentsAsync(Config.ListWebSite);
 
             if (string.IsNullOrWhiteSpace(md5List))
@@ -144,7 +144,7 @@ namespace GarsaVo
                     {
                         string fileName = file[0];
                         string expectedMd5 = file[1];
-                        Functions.Funct localFunct = new Functions.Funct();
+                        Funct localFunct = new Funct();
                         
                         if (!localFunct.Md5FileCompare(fileName, expectedMd5))
                         {
@@ -215,7 +215,7 @@ namespace GarsaVo
                     long currentBytes = Interlocked.Read(ref totalBytesDownloaded);
                     long bytesPerSecond = currentBytes - lastBytes;
                     lastBytes = currentBytes;
-                    double mbps = (double)bytesPerSecond / (1024.0 * 1024.0);
+                    double mbps = bytesPerSecond / (1024.0 * 1024.0);
 
                     Application.Current.Dispatcher.InvokeAsync(() =>
                     {
@@ -384,7 +384,7 @@ namespace GarsaVo
         {
             try
             {
-                Functions.Funct mainFunct = new Functions.Funct();
+                Funct mainFunct = new Funct();
                 string md5List = await mainFunct.UrlGetContentsAsync(Config.ListWebSite);
                 string[] lines = md5List.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -489,13 +489,13 @@ namespace GarsaVo
             {
                 if (File.Exists(Config.Launcher[0]))
                 {
-                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo
+                    ProcessStartInfo psi = new ProcessStartInfo
                     {
                         UseShellExecute = true,
                         FileName = Config.Launcher[0],
                         Arguments = Config.Launcher[1]
                     };
-                    System.Diagnostics.Process.Start(psi);
+                    Process.Start(psi);
                     this.Hide();
 
                     string exeName = Path.GetFileNameWithoutExtension(Config.Launcher[0]);
@@ -568,10 +568,9 @@ namespace GarsaVo
                 string content = string.Empty;
                 string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-                string configuredDelUrl = Config.DelWebSite;
                 try
                 {
-                    using (var response = await Config.Client.GetAsync(configuredDelUrl))
+                    using (var response = await Config.Client.GetAsync(Config.DelWebSite))
                     {
                         if (response.IsSuccessStatusCode)
                         {
@@ -583,10 +582,9 @@ namespace GarsaVo
 
                 if (string.IsNullOrWhiteSpace(content))
                 {
-                    string fallbackUrl = Config.currentWeb + "patch_lorletec/del_list.txt";
                     try
                     {
-                        using (var response = await Config.Client.GetAsync(fallbackUrl))
+                        using (var response = await Config.Client.GetAsync(Config.DelWebSite))
                         {
                             if (response.IsSuccessStatusCode)
                             {
